@@ -1664,6 +1664,7 @@ namespace PylonC.NET
         // library management functions
         static public void Initialize()
         {
+            Bootstrapper.Initialize();
             PylonInitialize();
         }
 
@@ -1817,6 +1818,33 @@ namespace PylonC.NET
 
             bool ret = CopyGigeActionCommandResults(cnt, ref results, resultsArray);
             return ((cnt == numResults) && ret);
+        }
+
+        /// <summary>
+        /// Copies the first cnt native answers into a new results array. Each DeviceAddress is read
+        /// from the fixed cDeviceAdressArraySize-byte field up to its first zero byte. Returns false
+        /// when cnt exceeds the native array, in which case only the available answers are copied.
+        /// </summary>
+        static private unsafe bool CopyGigeActionCommandResults(UInt32 cnt, ref PylonGigEActionCommandResult_t[] results, PylonGigEActionCommandResultInternal[] resultsArray)
+        {
+            bool allCopied = cnt <= resultsArray.Length;
+            int n = allCopied ? (int)cnt : resultsArray.Length;
+            results = new PylonGigEActionCommandResult_t[n];
+            for (int i = 0; i < n; i++)
+            {
+                fixed (byte* address = resultsArray[i].DeviceAdress)
+                {
+                    int length = 0;
+                    while (length < cDeviceAdressArraySize && address[length] != 0)
+                    {
+                        length++;
+                    }
+                    results[i] = new PylonGigEActionCommandResult_t();
+                    results[i].DeviceAddress = System.Text.Encoding.ASCII.GetString(address, length);
+                    results[i].Status = resultsArray[i].Status;
+                }
+            }
+            return allCopied;
         }
 
         /// <summary>
