@@ -1473,7 +1473,9 @@ namespace PylonC.NET
             }
 
             // Runs on both paths: after a fresh allocation it does the real read, and with a
-            // caller-supplied buffer it is the only call.
+            // caller-supplied buffer it is the only call. The native side reads the buffer's
+            // capacity from bufferSize.
+            bufferSize = (System.IntPtr)buffer.SizeByte;
             UInt32 hResult2 = PylonImagePersistenceLoad(filename, buffer.Pointer, out bufferSize, out pixelType, out width, out height, out paddingXIP, out orientationInt);
             if (hResult2 != 0)
             {

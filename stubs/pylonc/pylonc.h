@@ -211,6 +211,8 @@ typedef struct cam {
 } cam_t;
 
 typedef struct devcb { void (*fn)(void *); struct devcb *next; } devcb_t;
+extern uint32_t g_announced[16];         /* addresses made reachable by announcement */
+extern int g_nannounced;
 typedef struct dev {
     cam_t *cam;
     int open, mode, removed;
@@ -219,11 +221,15 @@ typedef struct dev {
     struct grabber *stgh;                /* its stream grabber object, made on first request */
     struct evgrabber *evgh;
     devcb_t *cbs;
+    struct dev *next;
 } pdev_t;
 
 extern cam_t g_cams[3];
+extern const fdef_t g_devdefs[CF_N];
 int32_t dev_get(void *h, pdev_t **out, int need_open);   /* fails on stale, removed or closed */
 int32_t dev_get_format(void *hdev, int32_t *pixtype, uint32_t *w, uint32_t *h);
+int ip_parse(const char *s, uint32_t *out);   /* dotted quad, 0 when malformed */
+void ip_format(uint32_t ip, char *out);       /* out holds at least 16 bytes */
 uint64_t cam_clock(cam_t *c);            /* camera time in ns */
 int cam_reachable(cam_t *c);
 void cam_fire_access(cam_t *c, int fid);

@@ -64,6 +64,7 @@ namespace PylonC.NET.Tests
             Pylon.Initialize();
             try
             {
+                Pylon.EnumerateDevices();
                 var first = Pylon.CreateDeviceByIndex(0);
                 var second = Pylon.CreateDeviceByIndex(0);
                 Assert.True(first.IsValid);
