@@ -436,8 +436,9 @@ static void cam_remove(cam_t *c)
         }
     cam_defaults(c);
     const char *entry = py_entry;
-    for (int i = 0; i < n; i++)
-        fire[i].cb->fn(fire[i].d);
+    for (int i = 0; i < n; i++)  /* an earlier callback may have deregistered it or destroyed its device */
+        if (reg_find(fire[i].cb, K_DEVCB))
+            fire[i].cb->fn(fire[i].d);
     py_entry = entry;
 }
 
@@ -874,6 +875,8 @@ API GenApiFileOpen(void *hmap, const char *name, int mode, void **out)
     int idx = file_index(name);
     if (idx < 0)
         RETURN(py_fail(PYE_NOT_FOUND, "The camera has no file '%s'", name));
+    if (mode != 0 && !(((pdev_t *)m->owner)->mode & 1))
+        RETURN(py_fail(PYE_ACCESS, "Writing file '%s' needs control access", name));
     cfile_t *f = calloc(1, sizeof *f);
     f->cam = ((pdev_t *)m->owner)->cam;
     f->idx = idx;
@@ -906,7 +909,8 @@ API GenApiFileRead(void *h, void *buf, size_t *len)
         rc = py_fail(PYE_ACCESS, "File '%s' is open for writing, not reading", g_files[f->idx]);
     if (rc)
         RETURN(rc);
-    size_t n = f->cam->filelen[f->idx] - f->pos;
+    /* another handle may have truncated the file below the position */
+    size_t n = f->pos < f->cam->filelen[f->idx] ? f->cam->filelen[f->idx] - f->pos : 0;
     if (*len < n)
         n = *len;
     memcpy(buf, f->cam->files[f->idx] + f->pos, n);
