@@ -302,7 +302,6 @@ static int sg_access(nodemap_t *m, int fid, int acc)
 }
 
 static const mapops_t g_sgops = { NULL, sg_access };
-static const mapops_t g_egops;
 
 API PylonDeviceGetNumStreamGrabberChannels(void *h, size_t *n)
 {

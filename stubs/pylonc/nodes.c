@@ -241,16 +241,12 @@ static void after_write(nodemap_t *m, int fid)
 
 int32_t nm_get_int(nodemap_t *m, int fid, int64_t *v)
 {
-    if (m->ops && m->ops->refresh)
-        m->ops->refresh(m, fid);
     *v = m->store[fid].i[nm_selidx(m, fid)];
     return 0;
 }
 
 int32_t nm_get_float(nodemap_t *m, int fid, double *v)
 {
-    if (m->ops && m->ops->refresh)
-        m->ops->refresh(m, fid);
     *v = m->store[fid].f[nm_selidx(m, fid)];
     return 0;
 }
@@ -390,8 +386,6 @@ int32_t nm_to_string(node_t *n, char *out, size_t size)
         snprintf(out, size, "%s", m->ents[m->ent0[fid] + n->ent].sym);
         return 0;
     case NT_STR:
-        if (m->ops && m->ops->refresh)
-            m->ops->refresh(m, fid);
         snprintf(out, size, "%s", m->store[fid].s);
         return 0;
     }
@@ -457,6 +451,8 @@ API GenApiNodeMapPoll(void *hmap, int64_t elapsed)
         if (m->defs[f].poll <= 0 || (n->polled += elapsed) < m->defs[f].poll)
             continue;
         n->polled = 0;
+        if (m->ops && m->ops->refresh)
+            m->ops->refresh(m, f);
         double v;
         int64_t iv;
         if (m->defs[f].type == NT_FLOAT)
@@ -600,8 +596,6 @@ static int32_t int_limit(void *h, int which, int64_t *out)
 {
     ENTER_INIT();
     NODE(h, NT_INT, 0);
-    if (m->ops && m->ops->refresh)
-        m->ops->refresh(m, n->fid);
     slot_t *s = &m->store[n->fid];
     *out = which == 0 ? s->min : which == 1 ? s->max : s->inc;
     RETURN(0);

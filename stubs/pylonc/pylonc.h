@@ -103,7 +103,7 @@ typedef struct node {
 typedef struct mapops {
     int32_t (*usable)(struct nodemap *m);              /* fails when the owner is gone */
     int (*access)(struct nodemap *m, int fid, int acc); /* owner's cap on the access */
-    void (*refresh)(struct nodemap *m, int fid);        /* computes a value before it is read */
+    void (*refresh)(struct nodemap *m, int fid);        /* computes a polled value, at a poll */
     void (*written)(struct nodemap *m, int fid);        /* reacts after a value was stored */
     int32_t (*exec)(struct nodemap *m, int fid);        /* runs a command */
 } mapops_t;

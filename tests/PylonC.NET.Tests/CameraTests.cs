@@ -212,6 +212,7 @@ namespace PylonC.NET.Tests
                 Pylon.DeviceGrabSingleFrame(hDev, 0, ref buffer, out result, 1000);
             GenApi.NodeMapPoll(hMap, 600);
             Assert.Equal(0, calls);
+            Assert.Equal(before, GenApi.FloatGetValue(temperature));
             GenApi.NodeMapPoll(hMap, 400);
             Assert.Equal(1, calls);
             Assert.True(GenApi.FloatGetValue(temperature) > before);
