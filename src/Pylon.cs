@@ -1680,6 +1680,10 @@ namespace PylonC.NET
             {
                 DeviceHandleToObject.map.Clear();
             }
+            lock (NodeHandleToObject.map_lock)
+            {
+                NodeHandleToObject.map.Clear();
+            }
             PylonTerminate();
         }
 

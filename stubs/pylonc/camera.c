@@ -343,14 +343,17 @@ int32_t dev_get(void *h, pdev_t **out, int need_open)
     return rc;
 }
 
-/* fails when opening c with mode would conflict with its open handles */
+/* whether opening c with mode would conflict with its open handles */
+static int conflicts(cam_t *c, int mode)
+{
+    return mode && (c->exclusive || ((mode & 8) && c->held) || (mode & 7 & c->held));
+}
+
 static int32_t can_open(cam_t *c, int mode)
 {
     if (mode < 0 || mode > 15)
         return py_fail(PYE_ARG, "Access mode %d is unknown", mode);
-    if (mode == 0)
-        return 0;
-    if (c->exclusive || ((mode & 8) && (c->held || c->exclusive)) || (mode & 7 & c->held))
+    if (conflicts(c, mode))
         return py_fail(PYE_ACCESS, "Camera %s (%s) is in use: access mode %d conflicts with its open handles",
                        c->model, c->serial, mode);
     return 0;
@@ -361,11 +364,10 @@ API PylonIsDeviceAccessible(size_t index, int32_t mode, uint8_t *out)
     ENTER_INIT();
     cam_t *c = NULL;
     int32_t rc = enum_index(index, &c);
-    if (!rc) {
-        *out = can_open(c, mode) == 0;
-        if (mode < 0 || mode > 15)
-            rc = PYE_ARG;
-    }
+    if (!rc && (mode < 0 || mode > 15))
+        rc = py_fail(PYE_ARG, "Access mode %d is unknown", mode);
+    if (!rc)
+        *out = !conflicts(c, mode);
     RETURN(rc);
 }
 
@@ -423,20 +425,25 @@ static void dev_close(pdev_t *d);
  * defaults, so that the next enumeration lists it again */
 static void cam_remove(cam_t *c)
 {
+    pdev_t *devs[64];
     struct { devcb_t *cb; pdev_t *d; } fire[64];
-    int n = 0;
-    for (pdev_t *d = g_devs; d; d = d->next)
-        if (d->cam == c && !d->removed) {
-            dev_close(d);
-            d->removed = 1;
-            for (devcb_t *cb = d->cbs; cb && n < 64; cb = cb->next) {
-                fire[n].cb = cb;
-                fire[n++].d = d;
-            }
+    int n = 0, k = 0;
+    for (pdev_t *d = g_devs; d && n < 64; d = d->next)
+        if (d->cam == c && !d->removed)
+            devs[n++] = d;
+    for (int i = 0; i < n; i++)
+        if (reg_find(devs[i], K_DEV)) {
+            devs[i]->removed = 1;
+            dev_close(devs[i]);
         }
     cam_defaults(c);
+    for (int i = 0; i < n; i++)
+        for (devcb_t *cb = reg_find(devs[i], K_DEV) ? devs[i]->cbs : NULL; cb && k < 64; cb = cb->next) {
+            fire[k].cb = cb;
+            fire[k++].d = devs[i];
+        }
     const char *entry = py_entry;
-    for (int i = 0; i < n; i++)  /* an earlier callback may have deregistered it or destroyed its device */
+    for (int i = 0; i < k; i++)  /* an earlier callback may have deregistered it or destroyed its device */
         if (reg_find(fire[i].cb, K_DEVCB))
             fire[i].cb->fn(fire[i].d);
     py_entry = entry;
@@ -486,10 +493,16 @@ API PylonDeviceOpen(void *h, int32_t mode)
     RETURN(0);
 }
 
+static void files_close(pdev_t *d);
+
 static void dev_close(pdev_t *d)
 {
     if (!d->open)
         return;
+    d->open = 0;
+    if (d->mode & 1)
+        d->cam->acquiring = 0;
+    files_close(d);
     grab_free_dev(d);
     nm_free(d->map);
     nm_free(d->tlmap);
@@ -497,7 +510,6 @@ static void dev_close(pdev_t *d)
     d->cam->held &= ~(d->mode & 7);
     if (d->mode & 8)
         d->cam->exclusive = 0;
-    d->open = 0;
 }
 
 API PylonDeviceClose(void *h)
@@ -823,12 +835,34 @@ API GenApiPortWrite(void *h, void *buf, int64_t addr, size_t len) { return node_
 
 /* ---- camera files ---- */
 static const char *g_files[2] = { "UserData", "UserSet1" };
-typedef struct cfile { cam_t *cam; int idx, write; size_t pos; } cfile_t;
+/* an open camera file, valid while the device handle it was opened through is open */
+typedef struct cfile { pdev_t *dev; cam_t *cam; int idx, write; size_t pos; struct cfile *next; } cfile_t;
+static cfile_t *g_cfiles;
+
+static void file_free(cfile_t *f)
+{
+    for (cfile_t **pp = &g_cfiles; *pp; pp = &(*pp)->next)
+        if (*pp == f) {
+            *pp = f->next;
+            break;
+        }
+    reg_del(f);
+    free(f);
+}
+
+static void files_close(pdev_t *d)
+{
+    for (cfile_t *f = g_cfiles, *next; f; f = next) {
+        next = f->next;
+        if (f->dev == d)
+            file_free(f);
+    }
+}
 
 static int32_t file_map(void *hmap, nodemap_t **m, int *supported)
 {
     int32_t rc = reg_get(hmap, K_MAP, m);
-    if (!rc && (*m)->ops->usable)
+    if (!rc && (*m)->ops && (*m)->ops->usable)
         rc = (*m)->ops->usable(*m);
     *supported = !rc && (*m)->defs == g_devdefs;
     return rc;
@@ -878,8 +912,11 @@ API GenApiFileOpen(void *hmap, const char *name, int mode, void **out)
     if (mode != 0 && !(((pdev_t *)m->owner)->mode & 1))
         RETURN(py_fail(PYE_ACCESS, "Writing file '%s' needs control access", name));
     cfile_t *f = calloc(1, sizeof *f);
-    f->cam = ((pdev_t *)m->owner)->cam;
+    f->dev = m->owner;
+    f->cam = f->dev->cam;
     f->idx = idx;
+    f->next = g_cfiles;
+    g_cfiles = f;
     f->write = mode != 0;
     if (f->write)
         f->cam->filelen[idx] = 0;
@@ -893,10 +930,8 @@ API GenApiFileClose(void *h)
     ENTER_INIT();
     cfile_t *f;
     int32_t rc = reg_get(h, K_FILE, &f);
-    if (!rc) {
-        reg_del(f);
-        free(f);
-    }
+    if (!rc)
+        file_free(f);
     RETURN(rc);
 }
 

@@ -24,16 +24,34 @@ static void make_lock(void)
     pthread_mutex_init(&g_lock, &a);
 }
 
+static _Thread_local int g_depth;             /* levels of the lock this thread holds */
+
 void py_lock(void)
 {
     pthread_once(&g_once, make_lock);
     pthread_mutex_lock(&g_lock);
+    g_depth++;
 }
 
 int32_t py_ret(int32_t rc)
 {
+    g_depth--;
     pthread_mutex_unlock(&g_lock);
     return rc;
+}
+
+int py_unlock_all(void)
+{
+    int held = g_depth;
+    while (g_depth)
+        py_ret(0);
+    return held;
+}
+
+void py_relock(int levels)
+{
+    while (levels-- > 0)
+        py_lock();
 }
 
 int32_t py_fail(int32_t code, const char *fmt, ...)
@@ -56,14 +74,26 @@ int py_initialized(void)
     return g_init_count > 0;
 }
 
+/* UTF-8 (as .NET hands strings over here) to a UTF-16 BSTR */
 void *py_bstr(const char *s)
 {
-    size_t n = strlen(s);
-    char *block = malloc(sizeof(void *) + 2 * n + 2);
+    const unsigned char *p = (const unsigned char *)s;
+    size_t len = strlen(s), n = 0;
+    char *block = malloc(sizeof(void *) + 2 * len + 2);
     uint16_t *text = (uint16_t *)(block + sizeof(void *));
+    while (*p) {
+        uint32_t c = *p++;
+        int more = c >= 0xF0 ? 3 : c >= 0xE0 ? 2 : c >= 0xC0 ? 1 : 0;
+        c &= more ? 0x3Fu >> more : 0xFFu;
+        for (; more && (*p & 0xC0) == 0x80; more--)
+            c = c << 6 | (*p++ & 0x3F);
+        if (c >= 0x10000) {
+            text[n++] = (uint16_t)(0xD800 + ((c - 0x10000) >> 10));
+            c = 0xDC00 + (c & 0x3FF);
+        }
+        text[n++] = (uint16_t)c;
+    }
     ((uint32_t *)text)[-1] = (uint32_t)(2 * n);
-    for (size_t i = 0; i < n; i++)
-        text[i] = (unsigned char)s[i];
     text[n] = 0;
     return text;
 }

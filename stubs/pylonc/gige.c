@@ -82,11 +82,20 @@ static void set_options(cam_t *c, uint8_t persistent, uint8_t dhcp)
     c->options = (c->options & 4) | (persistent ? 1 : 0) | (dhcp ? 2 : 0);
 }
 
+/* the camera of an open device handle; changing its configuration needs control access */
+static int32_t dev_config(void *h, pdev_t **d, int write)
+{
+    int32_t rc = dev_get(h, d, 1);
+    if (!rc && write && !((*d)->mode & 1))
+        rc = py_fail(PYE_ACCESS, "Changing the IP configuration of camera %s needs control access", (*d)->cam->model);
+    return rc;
+}
+
 API PylonGigEChangeIpConfiguration(void *h, uint8_t persistent, uint8_t dhcp)
 {
     ENTER_INIT();
     pdev_t *d;
-    int32_t rc = dev_get(h, &d, 0);
+    int32_t rc = dev_config(h, &d, 1);
     if (!rc)
         set_options(d->cam, persistent, dhcp);
     RETURN(rc);
@@ -97,7 +106,7 @@ API PylonGigESetPersistentIpAddress(void *h, const char *ip, const char *mask, c
     ENTER_INIT();
     pdev_t *d;
     uint32_t v[3];
-    int32_t rc = dev_get(h, &d, 0);
+    int32_t rc = dev_config(h, &d, 1);
     if (!rc)
         rc = parse3(ip, mask, gw, v);
     if (!rc) {
@@ -113,7 +122,7 @@ API PylonGigEGetPersistentIpAddressBstr(void *h, void **ip, void **mask, void **
     ENTER_INIT();
     pdev_t *d;
     char s[3][16];
-    int32_t rc = dev_get(h, &d, 0);
+    int32_t rc = dev_config(h, &d, 0);
     if (rc)
         RETURN(rc);
     ip_format(d->cam->pip, s[0]);

@@ -289,9 +289,10 @@ API PylonDeviceGrabSingleFrame(void *h, size_t channel, void *buf, size_t size, 
         RETURN(0);
     }
     memset(r, 0, sizeof *r);
-    py_ret(0);
+    int held = py_unlock_all();
     struct timespec t = { timeout / 1000, (long)(timeout % 1000) * 1000000 };
     nanosleep(&t, NULL);
+    py_relock(held - 1);
     return 0;
 }
 
@@ -360,12 +361,20 @@ static void lock_features(cam_t *c, grabber_t *g)
         cam_fire_access(c, fids[i]);
 }
 
+/* MaxNumBuffer and MaxBufferSize are writable only while the grabber is open, not prepared */
+static void sg_state(grabber_t *g, int state)
+{
+    g->state = state;
+    nm_fire(g->st, SG_MAXNUM);
+    nm_fire(g->st, SG_MAXSIZE);
+}
+
 API PylonStreamGrabberOpen(void *h)
 {
     ENTER_INIT();
     SG(h, 0);
-    g->state = 1;
     g->st[SG_MAXSIZE].i[0] = cam_payload(g->dev->cam);
+    sg_state(g, 1);
     RETURN(0);
 }
 
@@ -373,7 +382,7 @@ API PylonStreamGrabberClose(void *h)
 {
     ENTER_INIT();
     SG(h, 1);
-    g->state = 0;
+    sg_state(g, 0);
     RETURN(0);
 }
 
@@ -425,7 +434,7 @@ API PylonStreamGrabberPrepareGrab(void *h)
 {
     ENTER_INIT();
     SG(h, 1);
-    g->state = 2;
+    sg_state(g, 2);
     lock_features(g->dev->cam, g);
     RETURN(0);
 }
@@ -532,7 +541,7 @@ API PylonStreamGrabberFinishGrab(void *h)
     SG(h, 2);
     if (g->nbufs)
         RETURN(py_fail(PYE_ORDER, "%d buffers are still registered", g->nbufs));
-    g->state = 1;
+    sg_state(g, 1);
     g->nout = 0;
     wobj_set(g->wait, 0);
     lock_features(g->dev->cam, NULL);
@@ -587,6 +596,7 @@ API PylonEventGrabberOpen(void *h)
     ENTER_INIT();
     EG(h, 0);
     e->open = 1;
+    nm_fire(e->st, 0);
     e->nmsg = e->overrun = 0;
     e->msgs = calloc((size_t)e->st[0].i[0], EVSIZE);
     e->dev->cam->evg = e;
@@ -598,6 +608,7 @@ static void eg_close(evgrabber_t *e)
     if (e->dev->cam->evg == e)
         e->dev->cam->evg = NULL;
     e->open = 0;
+    nm_fire(e->st, 0);
     free(e->msgs);
     e->msgs = NULL;
     wobj_set(e->wait, 0);

@@ -614,8 +614,8 @@ static int32_t load_bmp(FILE *f, const char *fn, raster_t *r)
     uint32_t h = sh < 0 ? -(uint32_t)sh : (uint32_t)sh, npal = rd32(b + 46) ? rd32(b + 46) : 256;
     size_t stride = ((size_t)w * bits + 31) / 32 * 4;
     const uint8_t *pal = b + 14 + bisize;
-    if ((bits != 8 && bits != 24) || rd32(b + 30) || (uint64_t)off + stride * h > (uint64_t)n ||
-        (bits == 8 && 14 + bisize + 4 * npal > off) || npal > 256)
+    if ((bits != 8 && bits != 24) || rd32(b + 30) || bisize < 40 || !w || !h || w > 65535 || h > 65535 ||
+        (uint64_t)off + stride * h > (uint64_t)n || npal > 256 || (bits == 8 && 14 + (uint64_t)bisize + 4 * npal > off))
         return free(b), bad_file(fn);
     r->ch = 3;
     if (bits == 8) {

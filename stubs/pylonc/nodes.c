@@ -196,18 +196,25 @@ int nm_access(node_t *n)
 
 void nm_fire(slot_t *store, int fid)
 {
-    struct { void (*fn)(void *); void *node; } list[64];
     int k = 0;
     for (nodemap_t *m = g_maps; m; m = m->next)
         if (m->store == store && fid < m->ndefs)
-            for (cb_t *c = m->fnode[fid]->cbs; c && k < 64; c = c->next) {
-                list[k].fn = c->fn;
-                list[k++].node = c->node;
-            }
+            for (cb_t *c = m->fnode[fid]->cbs; c; c = c->next)
+                k++;
+    if (!k)
+        return;
+    cb_t **list = malloc(k * sizeof *list);
+    k = 0;
+    for (nodemap_t *m = g_maps; m; m = m->next)
+        if (m->store == store && fid < m->ndefs)
+            for (cb_t *c = m->fnode[fid]->cbs; c; c = c->next)
+                list[k++] = c;
     const char *entry = py_entry;
     for (int i = 0; i < k; i++)
-        list[i].fn(list[i].node);
+        if (reg_find(list[i], K_CB)) /* an earlier callback may have deregistered it */
+            list[i]->fn(list[i]->node);
     py_entry = entry;
+    free(list);
 }
 
 int32_t nm_check(node_t *n, int type, int acc)
@@ -229,14 +236,19 @@ int32_t nm_check(node_t *n, int type, int acc)
     return 0;
 }
 
-static void after_write(nodemap_t *m, int fid)
+/* reacts to a stored value and fires the callbacks; 0 when a callback closed the map */
+static int after_write(nodemap_t *m, int fid)
 {
+    const fdef_t *defs = m->defs;
+    slot_t *store = m->store;
+    int n = m->ndefs;
     if (m->ops && m->ops->written)
         m->ops->written(m, fid);
-    nm_fire(m->store, fid);
-    for (int f = 0; f < m->ndefs; f++)
-        if (m->defs[f].sel == fid)
-            nm_fire(m->store, f);
+    nm_fire(store, fid);
+    for (int f = 0; f < n; f++)
+        if (defs[f].sel == fid)
+            nm_fire(store, f);
+    return reg_find(m, K_MAP) != NULL;
 }
 
 int32_t nm_get_int(nodemap_t *m, int fid, int64_t *v)
@@ -266,7 +278,8 @@ int32_t nm_set_int(nodemap_t *m, int fid, int64_t v, int verify)
         v -= (v - lo) % s->inc;
     }
     s->i[nm_selidx(m, fid)] = v;
-    after_write(m, fid);
+    if (!after_write(m, fid))
+        return 0;
     int64_t back;
     nm_get_int(m, fid, &back);
     if (verify && back != v)
@@ -281,7 +294,8 @@ int32_t nm_set_float(nodemap_t *m, int fid, double v, int verify)
     if (!(v >= s->fmin && v <= s->fmax))
         return py_fail(PYE_RANGE, "Value %g of node '%s' is out of range [%g, %g]", v, name, s->fmin, s->fmax);
     s->f[nm_selidx(m, fid)] = v;
-    after_write(m, fid);
+    if (!after_write(m, fid))
+        return 0;
     double back;
     nm_get_float(m, fid, &back);
     if (verify && back != v)

@@ -30,6 +30,8 @@
 extern _Thread_local const char *py_entry;   /* entry point being served, the error detail */
 void py_lock(void);
 int32_t py_ret(int32_t rc);                  /* unlocks, returns rc */
+int py_unlock_all(void);                     /* releases every level held, before a wait */
+void py_relock(int levels);
 int32_t py_fail(int32_t code, const char *fmt, ...);
 const char *py_last(void);                   /* the message of the last failure */
 int py_initialized(void);

@@ -146,13 +146,16 @@ static int wait_evs(wevent_t **ev, size_t n, int all, uint32_t ms, size_t *idx)
     return ok;
 }
 
-/* the wait entries: take references under the global lock, release it, then wait */
+/* the wait entries: take references under the global lock, release it (every level, also
+ * when called back from inside the runtime), wait, then take back the callers' levels */
 #define WAIT(h, kind, all, ms, idx, res) \
     wevent_t *ev[MAXW]; size_t n; \
     ENTER(); \
-    int32_t rc = py_ret(take(h, kind, ev, &n)); \
+    int32_t rc = take(h, kind, ev, &n); \
+    int held = py_unlock_all(); \
     if (!rc) \
         *(res) = wait_evs(ev, n, all, ms, idx); \
+    py_relock(held - 1); \
     return rc
 
 API PylonWaitObjectWait(void *h, uint32_t ms, uint8_t *res) { WAIT(h, K_WOBJ, 1, ms, NULL, res); }

@@ -261,9 +261,9 @@ namespace PylonC.NET.Tests
             Assert.Equal("BayerRG8", GenApi.NodeToString(format));
             GenApi.NodeFromStringEx(Node("Width"), true, "0x40");
             Assert.Equal("64", GenApi.NodeToStringEx(Node("Width"), true));
-            GenApi.NodeFromString(Node("DeviceUserID"), "left camera");
-            Assert.Equal("left camera", GenApi.NodeToString(Node("DeviceUserID")));
-            Assert.Equal("left camera", Pylon.DeviceInfoGetPropertyValueByName(Pylon.DeviceGetDeviceInfoHandle(hDev), Pylon.cPylonDeviceInfoUserDefinedNameKey));
+            GenApi.NodeFromString(Node("DeviceUserID"), "left camera Süd");
+            Assert.Equal("left camera Süd", GenApi.NodeToString(Node("DeviceUserID")));
+            Assert.Equal("left camera Süd", Pylon.DeviceInfoGetPropertyValueByName(Pylon.DeviceGetDeviceInfoHandle(hDev), Pylon.cPylonDeviceInfoUserDefinedNameKey));
 
             // TriggerMode and TriggerSource keep one value per TriggerSelector entry.
             GenApi.NodeFromString(Node("TriggerSelector"), "AcquisitionStart");
@@ -280,6 +280,25 @@ namespace PylonC.NET.Tests
             Assert.Contains("'loud'", GenApi.GetLastErrorMessage());
             Assert.Throws<COMException>(() => GenApi.IntegerSetValue(Node("PayloadSize"), 5));
             Assert.Throws<COMException>(() => GenApi.EnumerationGetEntryByIndex(format, 5));
+        }
+
+        [Fact]
+        public void ACallbackWaitsWithoutHoldingTheRuntime()
+        {
+            var width = GenApi.NodeMapGetNode(Pylon.DeviceGetNodeMap(Open(0, Control)), "Width");
+            var w = Pylon.WaitObjectCreate();
+            bool signaled = false;
+            var handler = new NodeCallbackHandler();
+            handler.CallbackEvent += h =>
+            {
+                var other = System.Threading.Tasks.Task.Run(() => Pylon.WaitObjectSignal(w));
+                signaled = Pylon.WaitObjectWait(w, 2000);
+                other.Wait(100);
+            };
+            GenApi.NodeRegisterCallback(width, handler);
+            GenApi.IntegerSetValue(width, 320);
+            Assert.True(signaled);
+            Pylon.WaitObjectDestroy(w);
         }
 
         [Fact]

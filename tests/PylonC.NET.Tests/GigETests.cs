@@ -23,6 +23,7 @@ namespace PylonC.NET.Tests
         {
             Assert.Equal(3u, Pylon.GigEEnumerateAllDevices());
             var hDev = Pylon.CreateDeviceByIndex(2);
+            Pylon.DeviceOpen(hDev, Pylon.cPylonAccessModeControl);
             var hDi = Pylon.DeviceGetDeviceInfoHandle(hDev);
             Assert.Equal(2u, Pylon.EnumerateDevices());
 
