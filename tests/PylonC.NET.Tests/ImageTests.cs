@@ -256,13 +256,7 @@ namespace PylonC.NET.Tests
             Fails(() => Pylon.ImageWindowDisplayImage(31, Buf(new byte[4]), Mono8, 2, 2, 0, TopDown));
         }
 
-        static PYLON_DEVICE_HANDLE Open(uint index)
-        {
-            Pylon.EnumerateDevices();
-            var dev = Pylon.CreateDeviceByIndex(index);
-            Pylon.DeviceOpen(dev, Pylon.cPylonAccessModeControl | Pylon.cPylonAccessModeStream);
-            return dev;
-        }
+        static PYLON_DEVICE_HANDLE Open(uint index) => CameraTests.Open(index, Pylon.cPylonAccessModeControl | Pylon.cPylonAccessModeStream);
 
         [Fact]
         public void PixelFormatConverterConvertsTheDevicesFrames()
