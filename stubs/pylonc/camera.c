@@ -426,7 +426,7 @@ static void dev_close(pdev_t *d);
 static void cam_remove(cam_t *c)
 {
     pdev_t *devs[64];
-    struct { devcb_t *cb; pdev_t *d; } fire[64];
+    cb_t *fire[64];
     int n = 0, k = 0;
     for (pdev_t *d = g_devs; d && n < 64; d = d->next)
         if (d->cam == c && !d->removed)
@@ -438,14 +438,12 @@ static void cam_remove(cam_t *c)
         }
     cam_defaults(c);
     for (int i = 0; i < n; i++)
-        for (devcb_t *cb = reg_find(devs[i], K_DEV) ? devs[i]->cbs : NULL; cb && k < 64; cb = cb->next) {
-            fire[k].cb = cb;
-            fire[k++].d = devs[i];
-        }
+        for (cb_t *cb = reg_find(devs[i], K_DEV) ? devs[i]->cbs : NULL; cb && k < 64; cb = cb->next)
+            fire[k++] = cb;
     const char *entry = py_entry;
     for (int i = 0; i < k; i++)  /* an earlier callback may have deregistered it or destroyed its device */
-        if (reg_find(fire[i].cb, K_DEVCB))
-            fire[i].cb->fn(fire[i].d);
+        if (reg_find(fire[i], K_DEVCB))
+            fire[i]->fn(fire[i]->arg);
     py_entry = entry;
 }
 
@@ -532,12 +530,7 @@ static void dev_destroy(pdev_t *d)
             *pp = d->next;
             break;
         }
-    while (d->cbs) {
-        devcb_t *cb = d->cbs;
-        d->cbs = cb->next;
-        reg_del(cb);
-        free(cb);
-    }
+    cb_clear(&d->cbs);
     reg_del(d);
     free(d);
 }
@@ -861,9 +854,7 @@ static void files_close(pdev_t *d)
 
 static int32_t file_map(void *hmap, nodemap_t **m, int *supported)
 {
-    int32_t rc = reg_get(hmap, K_MAP, m);
-    if (!rc && (*m)->ops && (*m)->ops->usable)
-        rc = (*m)->ops->usable(*m);
+    int32_t rc = nm_get_map(hmap, m);
     *supported = !rc && (*m)->defs == g_devdefs;
     return rc;
 }
@@ -978,15 +969,9 @@ API PylonDeviceRegisterRemovalCallback(void *h, void (*fn)(void *), void **out)
     ENTER_INIT();
     pdev_t *d;
     int32_t rc = dev_get(h, &d, 0);
-    if (rc)
-        RETURN(rc);
-    devcb_t *cb = calloc(1, sizeof *cb);
-    cb->fn = fn;
-    cb->next = d->cbs;
-    d->cbs = cb;
-    reg_add(cb, K_DEVCB);
-    *out = cb;
-    RETURN(0);
+    if (!rc)
+        *out = cb_add(&d->cbs, fn, d, K_DEVCB);
+    RETURN(rc);
 }
 
 API PylonDeviceDeregisterRemovalCallback(void *h, void *hcb)
@@ -994,13 +979,7 @@ API PylonDeviceDeregisterRemovalCallback(void *h, void *hcb)
     ENTER_INIT();
     pdev_t *d;
     int32_t rc = reg_get(h, K_DEV, &d);
-    for (devcb_t **pp = rc ? NULL : &d->cbs; pp && *pp; pp = &(*pp)->next)
-        if (*pp == hcb) {
-            devcb_t *cb = *pp;
-            *pp = cb->next;
-            reg_del(cb);
-            free(cb);
-            RETURN(0);
-        }
-    RETURN(rc ? rc : py_fail(PYE_INVALID_HANDLE, "Removal callback %p is not registered on the device", hcb));
+    if (rc || cb_del(&d->cbs, hcb))
+        RETURN(rc);
+    RETURN(py_fail(PYE_INVALID_HANDLE, "Removal callback %p is not registered on the device", hcb));
 }

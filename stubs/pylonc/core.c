@@ -150,6 +150,37 @@ int32_t reg_get(const void *h, int kind, void *out)
     return 0;
 }
 
+/* ---- callback lists ---- */
+cb_t *cb_add(cb_t **list, void (*fn)(void *), void *arg, int kind)
+{
+    cb_t *c = calloc(1, sizeof *c);
+    c->fn = fn;
+    c->arg = arg;
+    c->next = *list;
+    *list = c;
+    reg_add(c, kind);
+    return c;
+}
+
+int cb_del(cb_t **list, const void *h)
+{
+    for (cb_t **pp = list; *pp; pp = &(*pp)->next)
+        if (*pp == h) {
+            cb_t *c = *pp;
+            *pp = c->next;
+            reg_del(c);
+            free(c);
+            return 1;
+        }
+    return 0;
+}
+
+void cb_clear(cb_t **list)
+{
+    while (*list)
+        cb_del(list, *list);
+}
+
 /* ---- library management ---- */
 API PylonInitialize(void)
 {

@@ -134,12 +134,7 @@ void nm_free(nodemap_t *m)
         }
     for (int i = 0; i < m->nnodes; i++) {
         node_t *nd = m->nodes[i];
-        while (nd->cbs) {
-            cb_t *c = nd->cbs;
-            nd->cbs = c->next;
-            reg_del(c);
-            free(c);
-        }
+        cb_clear(&nd->cbs);
         reg_del(nd);
         free(nd);
     }
@@ -212,7 +207,7 @@ void nm_fire(slot_t *store, int fid)
     const char *entry = py_entry;
     for (int i = 0; i < k; i++)
         if (reg_find(list[i], K_CB)) /* an earlier callback may have deregistered it */
-            list[i]->fn(list[i]->node);
+            list[i]->fn(list[i]->arg);
     py_entry = entry;
     free(list);
 }
@@ -407,7 +402,7 @@ int32_t nm_to_string(node_t *n, char *out, size_t size)
 }
 
 /* ---- GenApi entry points ---- */
-static int32_t get_map(void *h, nodemap_t **m)
+int32_t nm_get_map(void *h, nodemap_t **m)
 {
     int32_t rc = reg_get(h, K_MAP, m);
     if (!rc && (*m)->ops && (*m)->ops->usable)
@@ -427,7 +422,7 @@ API GenApiNodeMapGetNode(void *hmap, const char *name, void **out)
     ENTER_INIT();
     nodemap_t *m;
     *out = NULL;
-    int32_t rc = get_map(hmap, &m);
+    int32_t rc = nm_get_map(hmap, &m);
     if (!rc)
         *out = nm_find(m, name);
     RETURN(rc);
@@ -437,7 +432,7 @@ API GenApiNodeMapGetNumNodes(void *hmap, size_t *out)
 {
     ENTER_INIT();
     nodemap_t *m;
-    int32_t rc = get_map(hmap, &m);
+    int32_t rc = nm_get_map(hmap, &m);
     if (!rc)
         *out = m->nnodes;
     RETURN(rc);
@@ -447,7 +442,7 @@ API GenApiNodeMapGetNodeByIndex(void *hmap, size_t index, void **out)
 {
     ENTER_INIT();
     nodemap_t *m;
-    int32_t rc = get_map(hmap, &m);
+    int32_t rc = nm_get_map(hmap, &m);
     if (!rc && index >= (size_t)m->nnodes)
         rc = py_fail(PYE_RANGE, "Node index %zu is past the %d nodes of the node map", index, m->nnodes);
     if (!rc)
@@ -459,7 +454,7 @@ API GenApiNodeMapPoll(void *hmap, int64_t elapsed)
 {
     ENTER_INIT();
     nodemap_t *m;
-    int32_t rc = get_map(hmap, &m);
+    int32_t rc = nm_get_map(hmap, &m);
     for (int f = 0; !rc && f < m->ndefs; f++) {
         node_t *n = m->fnode[f];
         if (m->defs[f].poll <= 0 || (n->polled += elapsed) < m->defs[f].poll)
@@ -909,13 +904,7 @@ API GenApiNodeRegisterCallback(void *h, void (*fn)(void *), void **out)
 {
     ENTER_INIT();
     NODE(h, -2, 0);
-    cb_t *c = calloc(1, sizeof *c);
-    c->fn = fn;
-    c->node = n;
-    c->next = n->cbs;
-    n->cbs = c;
-    reg_add(c, K_CB);
-    *out = c;
+    *out = cb_add(&n->cbs, fn, n, K_CB);
     RETURN(0);
 }
 
@@ -923,14 +912,8 @@ API GenApiNodeDeregisterCallback(void *h, void *hcb)
 {
     ENTER_INIT();
     NODE(h, -2, 0);
-    for (cb_t **pp = &n->cbs; *pp; pp = &(*pp)->next)
-        if (*pp == hcb) {
-            cb_t *c = *pp;
-            *pp = c->next;
-            reg_del(c);
-            free(c);
-            RETURN(0);
-        }
+    if (cb_del(&n->cbs, hcb))
+        RETURN(0);
     RETURN(py_fail(PYE_INVALID_HANDLE, "Callback %p is not registered on node '%s'", hcb, n->name));
 }
 
@@ -1004,7 +987,7 @@ API PylonFeaturePersistenceSaveToStringBstr(void *hmap, void **out)
 {
     ENTER_INIT();
     nodemap_t *m;
-    int32_t rc = get_map(hmap, &m);
+    int32_t rc = nm_get_map(hmap, &m);
     if (!rc) {
         char *text = save_map(m);
         py_out(out, text);
@@ -1017,7 +1000,7 @@ API PylonFeaturePersistenceSave(void *hmap, const char *filename)
 {
     ENTER_INIT();
     nodemap_t *m;
-    int32_t rc = get_map(hmap, &m);
+    int32_t rc = nm_get_map(hmap, &m);
     if (rc)
         RETURN(rc);
     FILE *f = fopen(filename, "w");
@@ -1033,7 +1016,7 @@ API PylonFeaturePersistenceLoadFromString(void *hmap, const char *text, uint8_t 
 {
     ENTER_INIT();
     nodemap_t *m;
-    int32_t rc = get_map(hmap, &m);
+    int32_t rc = nm_get_map(hmap, &m);
     RETURN(rc ? rc : load_map(m, text, verify));
 }
 
@@ -1041,7 +1024,7 @@ API PylonFeaturePersistenceLoad(void *hmap, const char *filename, uint8_t verify
 {
     ENTER_INIT();
     nodemap_t *m;
-    int32_t rc = get_map(hmap, &m);
+    int32_t rc = nm_get_map(hmap, &m);
     if (rc)
         RETURN(rc);
     FILE *f = fopen(filename, "rb");

@@ -49,6 +49,10 @@ void reg_add(void *p, int kind);
 void reg_del(void *p);
 void *reg_find(const void *h, int kind);     /* NULL when h is not a live object of that kind */
 int32_t reg_get(const void *h, int kind, void *out); /* *(void **)out = object, or fails */
+struct cb;
+struct cb *cb_add(struct cb **list, void (*fn)(void *), void *arg, int kind); /* registered as kind */
+int cb_del(struct cb **list, const void *h); /* 1 when h was on the list and is freed */
+void cb_clear(struct cb **list);
 
 /* ---- nodes.c: node maps ---- */
 enum { NT_INT, NT_BOOL, NT_FLOAT, NT_CMD, NT_STR, NT_ENUM, NT_ENTRY, NT_CAT, NT_PORT = -1 };
@@ -86,7 +90,8 @@ typedef struct slot {        /* the value of one feature, per selector entry */
 } slot_t;
 
 struct nodemap;
-typedef struct cb { void (*fn)(void *); struct node *node; struct cb *next; } cb_t;
+/* a registered callback, its own handle: fn is called with arg (the node or device) */
+typedef struct cb { void (*fn)(void *); void *arg; struct cb *next; } cb_t;
 typedef struct node {
     struct nodemap *map;
     int fid;                 /* feature index; entries: the enum's fid */
@@ -141,6 +146,7 @@ int32_t nm_from_string(node_t *n, const char *s, int verify);
 int32_t nm_to_string(node_t *n, char *out, size_t size);
 int32_t nm_check(node_t *n, int type, int acc); /* fails unless the type fits and access has acc */
 node_t *nm_find(nodemap_t *m, const char *name);
+int32_t nm_get_map(void *h, nodemap_t **m);     /* the map of a handle, failing when its owner is gone */
 
 /* ---- wait.c: manual-reset events ---- */
 typedef struct wevent { int signaled, refs; uintptr_t w32; } wevent_t;
@@ -212,7 +218,6 @@ typedef struct cam {
     void *info;                          /* its K_DEVINFO handle */
 } cam_t;
 
-typedef struct devcb { void (*fn)(void *); struct devcb *next; } devcb_t;
 extern uint32_t g_announced[16];         /* addresses made reachable by announcement */
 extern int g_nannounced;
 typedef struct dev {
@@ -222,7 +227,7 @@ typedef struct dev {
     slot_t tlst[1];
     struct grabber *stgh;                /* its stream grabber object, made on first request */
     struct evgrabber *evgh;
-    devcb_t *cbs;
+    cb_t *cbs;
     struct dev *next;
 } pdev_t;
 
