@@ -1195,13 +1195,12 @@ namespace PylonC.NET
             if (h.handle != IntPtr.Zero)
             {
                 // The map is keyed by callback handle, so registering the same handler object
-                // twice adds two entries under two different keys. Dictionary.Add throws if a key
-                // is already present, so a repeated native handle would raise an exception here
-                // after the native registration had succeeded.
+                // twice adds two entries under two different keys. A native handle value handed
+                // out again (after its old registration was dropped natively) replaces the stale entry.
                 lock (NodeHandleToObject.map_lock)
                 {
                     // add the callback handler to the static map
-                    NodeHandleToObject.map.Add(h.handle, cbFunction);
+                    NodeHandleToObject.map[h.handle] = cbFunction;
                 }
             }
             return h;

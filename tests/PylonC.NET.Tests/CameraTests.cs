@@ -326,5 +326,35 @@ namespace PylonC.NET.Tests
             Assert.Empty(seen);
             Assert.Throws<COMException>(() => GenApi.NodeDeregisterCallback(width, cbWidth));
         }
+
+        [Fact]
+        public void ACallbackRegistersAgainAfterTheDeviceDroppedTheOldOne()
+        {
+            var hDev = Open(0, Control);
+            int calls = 0;
+            var handler = new NodeCallbackHandler();
+            handler.CallbackEvent += h => calls++;
+            var handles = new List<NODE_CALLBACK_HANDLE>();
+            NODE_HANDLE width;
+            NODE_CALLBACK_HANDLE cb;
+            // Each close drops the node map with its callbacks; the runtime soon hands a dropped
+            // handle value out again.
+            for (int cycle = 0; ; cycle++)
+            {
+                width = GenApi.NodeMapGetNode(Pylon.DeviceGetNodeMap(hDev), "Width");
+                cb = GenApi.NodeRegisterCallback(width, handler);
+                if (handles.Contains(cb))
+                    break;
+                Assert.True(cycle < 10, "no callback handle value came again");
+                handles.Add(cb);
+                Pylon.DeviceClose(hDev);
+                Pylon.DeviceOpen(hDev, Control);
+            }
+            GenApi.IntegerSetValue(width, 320);
+            Assert.Equal(1, calls);
+            GenApi.NodeDeregisterCallback(width, cb);
+            GenApi.IntegerSetValue(width, 256);
+            Assert.Equal(1, calls);
+        }
     }
 }
