@@ -6,6 +6,7 @@
 #define _GNU_SOURCE
 #include "pylonc.h"
 #include <ctype.h>
+#include <limits.h>
 #include <math.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -954,33 +955,43 @@ static char *save_map(nodemap_t *m)
     return text;
 }
 
+/* Goes over the whole file again while a pass fails on fewer lines than the one before, so that
+ * lines that a later line makes valid (Width before a lower OffsetX) succeed; selectors stay in
+ * order. Malformed lines and unknown features fail at once. */
 static int32_t load_map(nodemap_t *m, const char *text, int verify)
 {
-    int lineno = 0;
-    while (*text) {
-        size_t len = strcspn(text, "\n");
-        char line[256];
-        snprintf(line, sizeof line, "%.*s", (int)len, text);
-        text += len + (text[len] == '\n');
-        lineno++;
-        line[strcspn(line, "\r")] = 0;
-        if (!line[0] || line[0] == '#')
-            continue;
-        char *tab = strchr(line, '\t');
-        if (!tab)
-            return py_fail(PYE_ARG, "Line %d of the feature file, '%s', is not Name<TAB>Value", lineno, line);
-        *tab = 0;
-        node_t *n = nm_find(m, line);
-        if (!n || n->ent >= 0)
-            return py_fail(PYE_NOT_FOUND, "Line %d of the feature file names unknown feature '%s'", lineno, line);
-        int32_t rc = nm_from_string(n, tab + 1, verify);
-        if (rc) {
-            char why[512];
-            snprintf(why, sizeof why, "%s", py_last());
-            return py_fail(rc, "Line %d of the feature file (%s = '%s') failed: %s", lineno, line, tab + 1, why);
+    char first[768];
+    int32_t first_rc = 0;
+    for (int failed = 0, before = INT_MAX;; before = failed, failed = 0) {
+        int lineno = 0;
+        for (const char *p = text; *p;) {
+            size_t len = strcspn(p, "\n");
+            char line[256];
+            snprintf(line, sizeof line, "%.*s", (int)len, p);
+            p += len + (p[len] == '\n');
+            lineno++;
+            line[strcspn(line, "\r")] = 0;
+            if (!line[0] || line[0] == '#')
+                continue;
+            char *tab = strchr(line, '\t');
+            if (!tab)
+                return py_fail(PYE_ARG, "Line %d of the feature file, '%s', is not Name<TAB>Value", lineno, line);
+            *tab = 0;
+            node_t *n = nm_find(m, line);
+            if (!n || n->ent >= 0)
+                return py_fail(PYE_NOT_FOUND, "Line %d of the feature file names unknown feature '%s'", lineno, line);
+            int32_t rc = nm_from_string(n, tab + 1, verify);
+            if (rc && !failed++) {
+                first_rc = rc;
+                snprintf(first, sizeof first, "Line %d of the feature file (%s = '%s') failed: %s", lineno, line,
+                         tab + 1, py_last());
+            }
         }
+        if (!failed)
+            return 0;
+        if (failed >= before)
+            return py_fail(first_rc, "%s", first);
     }
-    return 0;
 }
 
 API PylonFeaturePersistenceSaveToStringBstr(void *hmap, void **out)

@@ -126,7 +126,7 @@ namespace PylonC.NET.Tests
             foreach (var load in new Action[] { () => Pylon.FeaturePersistenceLoad(map, path, true),
                                                 () => Pylon.FeaturePersistenceLoadFromString(map, text, false) })
             {
-                Set(hDev, "TriggerSelector", "FrameStart", "TriggerMode", "On", "Width", "160", "OffsetX", "100", "Gain", "0",
+                Set(hDev, "TriggerSelector", "FrameStart", "TriggerMode", "On", "Width", "160", "OffsetX", "400", "Gain", "0",
                     "PixelFormat", "Mono8", "DeviceUserID", "", "TriggerSelector", "AcquisitionStart", "TriggerMode", "Off");
                 load();
                 for (int i = 0; i < 8; i += 2)
