@@ -240,8 +240,8 @@ static int32_t info_by_index(void *hdi, size_t index, int name, void **out)
     RETURN(py_out(out, name ? g_keys[index] : buf));
 }
 
-API PylonDeviceInfoGetPropertyNameBstr(void *hdi, size_t index, void **out) { return info_by_index(hdi, index, 1, out); }
-API PylonDeviceInfoGetPropertyValueByIndexBstr(void *hdi, size_t index, void **out) { return info_by_index(hdi, index, 0, out); }
+API PylonDeviceInfoGetPropertyNameBstr(void *hdi, size_t index, void **out) { ENTER(); RETURN(info_by_index(hdi, index, 1, out)); }
+API PylonDeviceInfoGetPropertyValueByIndexBstr(void *hdi, size_t index, void **out) { ENTER(); RETURN(info_by_index(hdi, index, 0, out)); }
 
 API PylonDeviceInfoGetPropertyValueByNameBstr(void *hdi, const char *name, void **out)
 {
@@ -440,11 +440,9 @@ static void cam_remove(cam_t *c)
     for (int i = 0; i < n; i++)
         for (cb_t *cb = reg_find(devs[i], K_DEV) ? devs[i]->cbs : NULL; cb && k < 64; cb = cb->next)
             fire[k++] = cb;
-    const char *entry = py_entry;
     for (int i = 0; i < k; i++)  /* an earlier callback may have deregistered it or destroyed its device */
         if (reg_find(fire[i], K_DEVCB))
-            fire[i]->fn(fire[i]->arg);
-    py_entry = entry;
+            cb_call(fire[i]);
 }
 
 static int32_t dev_exec(nodemap_t *m, int fid)
@@ -771,10 +769,10 @@ static int32_t feature_is(void *h, const char *name, int which, int16_t *out)
     RETURN(rc);
 }
 
-API PylonDeviceFeatureIsImplementedVb(void *h, const char *name, int16_t *out) { return feature_is(h, name, 0, out); }
-API PylonDeviceFeatureIsAvailableVb(void *h, const char *name, int16_t *out) { return feature_is(h, name, 1, out); }
-API PylonDeviceFeatureIsReadableVb(void *h, const char *name, int16_t *out) { return feature_is(h, name, 2, out); }
-API PylonDeviceFeatureIsWritableVb(void *h, const char *name, int16_t *out) { return feature_is(h, name, 3, out); }
+API PylonDeviceFeatureIsImplementedVb(void *h, const char *name, int16_t *out) { ENTER(); RETURN(feature_is(h, name, 0, out)); }
+API PylonDeviceFeatureIsAvailableVb(void *h, const char *name, int16_t *out) { ENTER(); RETURN(feature_is(h, name, 1, out)); }
+API PylonDeviceFeatureIsReadableVb(void *h, const char *name, int16_t *out) { ENTER(); RETURN(feature_is(h, name, 2, out)); }
+API PylonDeviceFeatureIsWritableVb(void *h, const char *name, int16_t *out) { ENTER(); RETURN(feature_is(h, name, 3, out)); }
 
 API PylonDeviceFeatureGetAccessMode(void *h, const char *name, int32_t *out)
 {
@@ -808,8 +806,8 @@ static int32_t dev_port(void *h, void *buf, int64_t addr, size_t len, int write)
     RETURN(rc ? rc : port_io(d, buf, addr, len, write));
 }
 
-API PylonDevicePortRead(void *h, void *buf, int64_t addr, size_t len) { return dev_port(h, buf, addr, len, 0); }
-API PylonDevicePortWrite(void *h, void *buf, int64_t addr, size_t len) { return dev_port(h, buf, addr, len, 1); }
+API PylonDevicePortRead(void *h, void *buf, int64_t addr, size_t len) { ENTER(); RETURN(dev_port(h, buf, addr, len, 0)); }
+API PylonDevicePortWrite(void *h, void *buf, int64_t addr, size_t len) { ENTER(); RETURN(dev_port(h, buf, addr, len, 1)); }
 
 static int32_t node_port(void *h, void *buf, int64_t addr, size_t len, int write)
 {
@@ -823,8 +821,8 @@ static int32_t node_port(void *h, void *buf, int64_t addr, size_t len, int write
     RETURN(rc ? rc : port_io(n->map->owner, buf, addr, len, write));
 }
 
-API GenApiPortRead(void *h, void *buf, int64_t addr, size_t len) { return node_port(h, buf, addr, len, 0); }
-API GenApiPortWrite(void *h, void *buf, int64_t addr, size_t len) { return node_port(h, buf, addr, len, 1); }
+API GenApiPortRead(void *h, void *buf, int64_t addr, size_t len) { ENTER(); RETURN(node_port(h, buf, addr, len, 0)); }
+API GenApiPortWrite(void *h, void *buf, int64_t addr, size_t len) { ENTER(); RETURN(node_port(h, buf, addr, len, 1)); }
 
 /* ---- camera files ---- */
 static const char *g_files[2] = { "UserData", "UserSet1" };

@@ -25,12 +25,21 @@ static void make_lock(void)
 }
 
 static _Thread_local int g_depth;             /* levels of the lock this thread holds */
+static _Thread_local int g_top = 1;           /* the level at which .NET enters */
 
 void py_lock(void)
 {
     pthread_once(&g_once, make_lock);
     pthread_mutex_lock(&g_lock);
     g_depth++;
+}
+
+/* only the entry point that .NET called is named, not the helpers or entries it hands over to */
+void py_enter(const char *entry)
+{
+    py_lock();
+    if (g_depth == g_top)
+        py_entry = entry;
 }
 
 int32_t py_ret(int32_t rc)
@@ -179,6 +188,16 @@ void cb_clear(cb_t **list)
 {
     while (*list)
         cb_del(list, *list);
+}
+
+void cb_call(cb_t *c)
+{
+    const char *entry = py_entry;
+    int top = g_top;
+    g_top = g_depth + 1;
+    c->fn(c->arg);
+    g_top = top;
+    py_entry = entry;
 }
 
 /* ---- library management ---- */

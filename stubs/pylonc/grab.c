@@ -425,10 +425,10 @@ static int32_t sg_value(void *h, int fid, size_t *v)
     RETURN(0);
 }
 
-API PylonStreamGrabberSetMaxNumBuffer(void *h, size_t n) { return sg_set(h, SG_MAXNUM, n); }
-API PylonStreamGrabberGetMaxNumBuffer(void *h, size_t *n) { return sg_value(h, SG_MAXNUM, n); }
-API PylonStreamGrabberSetMaxBufferSize(void *h, size_t n) { return sg_set(h, SG_MAXSIZE, n); }
-API PylonStreamGrabberGetMaxBufferSize(void *h, size_t *n) { return sg_value(h, SG_MAXSIZE, n); }
+API PylonStreamGrabberSetMaxNumBuffer(void *h, size_t n) { ENTER(); RETURN(sg_set(h, SG_MAXNUM, n)); }
+API PylonStreamGrabberGetMaxNumBuffer(void *h, size_t *n) { ENTER(); RETURN(sg_value(h, SG_MAXNUM, n)); }
+API PylonStreamGrabberSetMaxBufferSize(void *h, size_t n) { ENTER(); RETURN(sg_set(h, SG_MAXSIZE, n)); }
+API PylonStreamGrabberGetMaxBufferSize(void *h, size_t *n) { ENTER(); RETURN(sg_value(h, SG_MAXSIZE, n)); }
 
 API PylonStreamGrabberPrepareGrab(void *h)
 {

@@ -205,11 +205,9 @@ void nm_fire(slot_t *store, int fid)
         if (m->store == store && fid < m->ndefs)
             for (cb_t *c = m->fnode[fid]->cbs; c; c = c->next)
                 list[k++] = c;
-    const char *entry = py_entry;
     for (int i = 0; i < k; i++)
         if (reg_find(list[i], K_CB)) /* an earlier callback may have deregistered it */
-            list[i]->fn(list[i]->arg);
-    py_entry = entry;
+            cb_call(list[i]);
     free(list);
 }
 
@@ -586,7 +584,8 @@ API GenApiIntegerSetValueEx(void *h, uint8_t verify, int64_t v)
 
 API GenApiIntegerSetValue(void *h, int64_t v)
 {
-    return GenApiIntegerSetValueEx(h, 0, v);
+    ENTER();
+    RETURN(GenApiIntegerSetValueEx(h, 0, v));
 }
 
 API GenApiIntegerGetValueEx(void *h, uint8_t verify, int64_t *v)
@@ -598,7 +597,8 @@ API GenApiIntegerGetValueEx(void *h, uint8_t verify, int64_t *v)
 
 API GenApiIntegerGetValue(void *h, int64_t *v)
 {
-    return GenApiIntegerGetValueEx(h, 0, v);
+    ENTER();
+    RETURN(GenApiIntegerGetValueEx(h, 0, v));
 }
 
 /* min, max and inc of integer nodes: which 0, 1, 2 */
@@ -611,9 +611,9 @@ static int32_t int_limit(void *h, int which, int64_t *out)
     RETURN(0);
 }
 
-API GenApiIntegerGetMin(void *h, int64_t *out) { return int_limit(h, 0, out); }
-API GenApiIntegerGetMax(void *h, int64_t *out) { return int_limit(h, 1, out); }
-API GenApiIntegerGetInc(void *h, int64_t *out) { return int_limit(h, 2, out); }
+API GenApiIntegerGetMin(void *h, int64_t *out) { ENTER(); RETURN(int_limit(h, 0, out)); }
+API GenApiIntegerGetMax(void *h, int64_t *out) { ENTER(); RETURN(int_limit(h, 1, out)); }
+API GenApiIntegerGetInc(void *h, int64_t *out) { ENTER(); RETURN(int_limit(h, 2, out)); }
 
 API GenApiIntegerGetRepresentation(void *h, int *out)
 {
@@ -649,7 +649,8 @@ API GenApiFloatSetValueEx(void *h, uint8_t verify, double v)
 
 API GenApiFloatSetValue(void *h, double v)
 {
-    return GenApiFloatSetValueEx(h, 0, v);
+    ENTER();
+    RETURN(GenApiFloatSetValueEx(h, 0, v));
 }
 
 API GenApiFloatGetValueEx(void *h, uint8_t verify, double *v)
@@ -661,7 +662,8 @@ API GenApiFloatGetValueEx(void *h, uint8_t verify, double *v)
 
 API GenApiFloatGetValue(void *h, double *v)
 {
-    return GenApiFloatGetValueEx(h, 0, v);
+    ENTER();
+    RETURN(GenApiFloatGetValueEx(h, 0, v));
 }
 
 API GenApiFloatGetMin(void *h, double *out)
@@ -774,10 +776,10 @@ static int32_t node_is(void *h, int which, uint8_t *out)
     RETURN(0);
 }
 
-API GenApiNodeIsImplemented(void *h, uint8_t *out) { return node_is(h, 0, out); }
-API GenApiNodeIsReadable(void *h, uint8_t *out) { return node_is(h, 1, out); }
-API GenApiNodeIsWritable(void *h, uint8_t *out) { return node_is(h, 2, out); }
-API GenApiNodeIsAvailable(void *h, uint8_t *out) { return node_is(h, 3, out); }
+API GenApiNodeIsImplemented(void *h, uint8_t *out) { ENTER(); RETURN(node_is(h, 0, out)); }
+API GenApiNodeIsReadable(void *h, uint8_t *out) { ENTER(); RETURN(node_is(h, 1, out)); }
+API GenApiNodeIsWritable(void *h, uint8_t *out) { ENTER(); RETURN(node_is(h, 2, out)); }
+API GenApiNodeIsAvailable(void *h, uint8_t *out) { ENTER(); RETURN(node_is(h, 3, out)); }
 
 /* the index-th feature whose field (cat or sel) names fid; returns the count when index < 0 */
 static int related(nodemap_t *m, int fid, int by_sel, int index, node_t **out)
@@ -882,8 +884,8 @@ static int32_t node_text(void *h, int desc, void **out)
     RETURN(py_out(out, buf));
 }
 
-API GenApiNodeGetToolTipBstr(void *h, void **out) { return node_text(h, 0, out); }
-API GenApiNodeGetDescriptionBstr(void *h, void **out) { return node_text(h, 1, out); }
+API GenApiNodeGetToolTipBstr(void *h, void **out) { ENTER(); RETURN(node_text(h, 0, out)); }
+API GenApiNodeGetDescriptionBstr(void *h, void **out) { ENTER(); RETURN(node_text(h, 1, out)); }
 
 API GenApiNodeToStringExVariantBool(void *h, int16_t verify, void **out)
 {
@@ -898,7 +900,8 @@ API GenApiNodeToStringExVariantBool(void *h, int16_t verify, void **out)
 
 API GenApiNodeToStringBstr(void *h, void **out)
 {
-    return GenApiNodeToStringExVariantBool(h, 0, out);
+    ENTER();
+    RETURN(GenApiNodeToStringExVariantBool(h, 0, out));
 }
 
 API GenApiNodeRegisterCallback(void *h, void (*fn)(void *), void **out)

@@ -29,6 +29,7 @@
 /* ---- core.c: lock, last error, BSTR, registry, init ---- */
 extern _Thread_local const char *py_entry;   /* entry point being served, the error detail */
 void py_lock(void);
+void py_enter(const char *entry);            /* locks; names the entry when .NET called it */
 int32_t py_ret(int32_t rc);                  /* unlocks, returns rc */
 int py_unlock_all(void);                     /* releases every level held, before a wait */
 void py_relock(int levels);
@@ -38,7 +39,7 @@ int py_initialized(void);
 void *py_bstr(const char *s);                /* BSTR freed by .NET */
 int32_t py_out(void **pstr, const char *s);  /* *pstr = BSTR of s, returns 0 */
 
-#define ENTER() do { py_lock(); py_entry = __func__; } while (0)
+#define ENTER() py_enter(__func__)
 #define ENTER_INIT() ENTER(); if (!py_initialized()) \
     return py_ret(py_fail(PYE_NOT_INIT, "The runtime is not initialized, call PylonInitialize first"))
 #define RETURN(rc) return py_ret(rc)
@@ -53,6 +54,7 @@ struct cb;
 struct cb *cb_add(struct cb **list, void (*fn)(void *), void *arg, int kind); /* registered as kind */
 int cb_del(struct cb **list, const void *h); /* 1 when h was on the list and is freed */
 void cb_clear(struct cb **list);
+void cb_call(struct cb *c);                  /* calls into .NET, whose calls name their entries */
 
 /* ---- nodes.c: node maps ---- */
 enum { NT_INT, NT_BOOL, NT_FLOAT, NT_CMD, NT_STR, NT_ENUM, NT_ENTRY, NT_CAT, NT_PORT = -1 };

@@ -274,6 +274,7 @@ namespace PylonC.NET.Tests
             Assert.Equal("On", GenApi.NodeToString(Node("TriggerMode")));
 
             Assert.Throws<COMException>(() => GenApi.FloatGetValue(height));
+            Assert.Equal("GenApiFloatGetValue failed", GenApi.GetLastErrorDetail());
             Assert.Contains("'Height' is a Integer node, not a Float node", GenApi.GetLastErrorMessage());
             Assert.Throws<COMException>(() => GenApi.IntegerSetValueEx(height, true, 121));
             Assert.Throws<COMException>(() => GenApi.NodeFromString(Node("Gain"), "loud"));

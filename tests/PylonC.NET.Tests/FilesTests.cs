@@ -39,6 +39,7 @@ namespace PylonC.NET.Tests
             var port = GenApi.NodeMapGetNode(Pylon.DeviceGetNodeMap(hDev), "Device");
             var buf = new PylonBuffer<byte>(4, true);
             HResult(() => Pylon.DevicePortRead(hDev, ref buf, 0xFFE, 4));
+            Assert.Equal("PylonDevicePortRead failed", GenApi.GetLastErrorDetail());
             HResult(() => GenApi.PortWrite(port, buf, 0x1000, 1));
             Assert.Throws<Exception>(() => Pylon.DevicePortRead(hDev, ref buf, 0, 5));
             Assert.Throws<Exception>(() => GenApi.PortWrite(port, buf, 0, 5));
