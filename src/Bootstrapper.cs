@@ -38,9 +38,6 @@ namespace PylonC.NET
         {
             if (!m_isInitialized)
             {
-                // Set before any check, so a thrown exception or failed load still leaves the flag
-                // true and later calls return true without retrying.
-                m_isInitialized = true;
                 // Check the pylon installation
                 string varValue = Environment.GetEnvironmentVariable( "PYLONC_ROOT" );
                 if (varValue != null)
@@ -55,16 +52,17 @@ namespace PylonC.NET
                     module = LoadLibrary( dllName );
                     GenApi.GetLastErrorMessage();
                     // A failed load returns IntPtr.Zero, which must not be passed to FreeLibrary;
-                    // the failure itself is not reported through the return value.
+                    // it leaves the flag false, so the method returns false and a later call retries.
                     if (module != IntPtr.Zero)
                     {
+                        m_isInitialized = true;
                         // Free PylonC
                         FreeLibrary( module );
                     }
                 }
                 else
                 {
-                    // Only reached on the first call, since the flag is already set.
+                    // Reached on every call until a load has succeeded.
                     throw new System.Exception( "Environment variable PYLONC_ROOT not found. Install the pylon C Runtime." );
                 }
             }

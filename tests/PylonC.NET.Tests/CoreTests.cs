@@ -23,6 +23,26 @@ namespace PylonC.NET.Tests
         }
 
         [Fact]
+        public void InitializeKeepsCheckingTheInstallationUntilTheRuntimeLoads()
+        {
+            // PYLONC_ROOT is set, but no runtime library lies under it here, so the load fails.
+            Pylon.Initialize();
+            Pylon.Terminate();
+            string root = Environment.GetEnvironmentVariable("PYLONC_ROOT");
+            Environment.SetEnvironmentVariable("PYLONC_ROOT", null);
+            try
+            {
+                Assert.Contains("PYLONC_ROOT", Assert.Throws<Exception>(() => Pylon.Initialize()).Message);
+                Assert.Throws<Exception>(() => Pylon.Initialize());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PYLONC_ROOT", root);
+            }
+            Assert.Throws<COMException>(() => Pylon.EnumerateDevices());
+        }
+
+        [Fact]
         public void ActionCommandArgumentsAreCheckedBeforeTheNativeCall()
         {
             // Not initialized: a native call would throw a COMException instead.
