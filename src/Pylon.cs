@@ -55,10 +55,10 @@ namespace PylonC.NET
         public const Int32 cPylonAccessModeEvent = 4;
         public const Int32 cPylonAccessModeExclusive = 8;
         /// <summary>
-        /// Equals Int32.MinValue. It is a sentinel for an image window position or size argument,
-        /// so it can never be confused with a real coordinate.
+        /// A sentinel for an image window position or size argument, so it can never be confused
+        /// with a real coordinate.
         /// </summary>
-        public const Int32 cPylonImageWindowUseDefault = -2147483648;
+        public const Int32 cPylonImageWindowUseDefault = Int32.MinValue;
 
         // delegate
         internal delegate void DeviceCallback(System.IntPtr hDev);
@@ -68,15 +68,14 @@ namespace PylonC.NET
         {
             /// <summary>
             /// The fixed 16-byte buffer keeps the struct blittable and matches the native layout.
-            /// Its size must stay equal to cDeviceAdressArraySize.
             /// </summary>
-            public unsafe fixed byte DeviceAdress[16];	// must be 16 bytes
+            public unsafe fixed byte DeviceAdress[cDeviceAdressArraySize];	// must be 16 bytes
             public Int32 Status;
         }
 
         /// <summary>
-        /// Length of DeviceAdress above. Code copying addresses out of the internal struct depends
-        /// on the two agreeing.
+        /// Length of DeviceAdress above, also the limit of the code copying addresses out of the
+        /// internal struct.
         /// </summary>
         private const int cDeviceAdressArraySize = 16;
 
@@ -1419,7 +1418,7 @@ namespace PylonC.NET
         {
             if (options == null)
             {
-                PylonImagePersistenceSave(imageFileFormat, filename, buffer.Pointer, (System.IntPtr)buffer.SizeByte, pixelType, width, height, (System.IntPtr)paddingX, orientation, (System.IntPtr)0);
+                PylonImagePersistenceSave(imageFileFormat, filename, buffer.Pointer, (System.IntPtr)buffer.SizeByte, pixelType, width, height, (System.IntPtr)paddingX, orientation, System.IntPtr.Zero);
             }
             else
             {
@@ -1433,7 +1432,7 @@ namespace PylonC.NET
 
         static public void ImagePersistenceSave<T>(EPylonImageFileFormat imageFileFormat, string filename, PylonBuffer<T> buffer, EPylonPixelType pixelType, UInt32 width, UInt32 height, UInt32 paddingX, EPylonImageOrientation orientation)
         {
-            PylonImagePersistenceSave(imageFileFormat, filename, buffer.Pointer, (System.IntPtr)buffer.SizeByte, pixelType, width, height, (System.IntPtr)paddingX, orientation, (System.IntPtr)0);
+            PylonImagePersistenceSave(imageFileFormat, filename, buffer.Pointer, (System.IntPtr)buffer.SizeByte, pixelType, width, height, (System.IntPtr)paddingX, orientation, System.IntPtr.Zero);
         }
 
         /// <summary>
@@ -1461,7 +1460,7 @@ namespace PylonC.NET
             // received pixels.
             if (buffer == null)
             {
-                UInt32 hResult = PylonImagePersistenceLoad(filename, (System.IntPtr)0, out bufferSize, out pixelType, out width, out height, out paddingXIP, out orientationInt);
+                UInt32 hResult = PylonImagePersistenceLoad(filename, System.IntPtr.Zero, out bufferSize, out pixelType, out width, out height, out paddingXIP, out orientationInt);
                 if (hResult == 0xC2000003)   // HRESULT of BUFFER_TOO_SMALL
                 {
                     buffer = new PylonBuffer<T>(((uint)bufferSize), true);
@@ -1535,7 +1534,7 @@ namespace PylonC.NET
 
         static public void AviWriterOpen(PYLON_AVI_WRITER_HANDLE hWriter, string filename, double framesPerSecondPlayback, EPylonPixelType pixelType, UInt32 width, UInt32 height, EPylonImageOrientation orientation)
         {
-            PylonAviWriterOpen(hWriter.handle, filename, framesPerSecondPlayback, pixelType, width, height, orientation, (System.IntPtr)0);
+            PylonAviWriterOpen(hWriter.handle, filename, framesPerSecondPlayback, pixelType, width, height, orientation, System.IntPtr.Zero);
         }
 
         /// <summary>
@@ -1548,7 +1547,7 @@ namespace PylonC.NET
         {
             if (compressionOptions == null)
             {
-                PylonAviWriterOpen(hWriter.handle, filename, framesPerSecondPlayback, pixelType, width, height, orientation, (System.IntPtr)0);
+                PylonAviWriterOpen(hWriter.handle, filename, framesPerSecondPlayback, pixelType, width, height, orientation, System.IntPtr.Zero);
                 return;
             }
 
@@ -1603,7 +1602,7 @@ namespace PylonC.NET
         /// </summary>
         static public void ImageWindowShow(UInt32 winIndex)
         {
-            PylonImageWindowShow((System.IntPtr)winIndex, 5 /* SW_SHOW */);
+            PylonImageWindowShow((System.IntPtr)winIndex, (Int32)EPylonShowWindow.EPylonShowWindow_SW_SHOW);
         }
 
         static public void ImageWindowHide(UInt32 winIndex)
@@ -1932,7 +1931,7 @@ namespace PylonC.NET
             if (resultIn.formatBuffer == null)
             {
                 formatBuffer = null;
-                resultOut.lpFormat = (System.IntPtr)0;
+                resultOut.lpFormat = System.IntPtr.Zero;
                 resultOut.cbFormat = 0;
             }
             else
@@ -1946,7 +1945,7 @@ namespace PylonC.NET
             if (resultIn.parmsBuffer == null)
             {
                 parmsBuffer = null;
-                resultOut.lpParms = (System.IntPtr)0;
+                resultOut.lpParms = System.IntPtr.Zero;
                 resultOut.cbParms = 0;
             }
             else
