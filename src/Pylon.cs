@@ -1445,9 +1445,8 @@ namespace PylonC.NET
         /// </summary>
         static public bool ImagePersistenceLoad<T>(string filename, ref PylonBuffer<T> buffer, out System.IntPtr bufferSize, out EPylonPixelType pixelType, out System.UInt32 width, out System.UInt32 height, out UInt32 paddingX, out EPylonImageOrientation orientation)
         {
-            // Starts out true and is cleared only on the buffer-too-small result, so despite its
-            // name a true return means the load succeeded.
-            bool bufferTooSmall = true;
+            // Starts out true and is cleared only on the buffer-too-small result.
+            bool loaded = true;
             pixelType = 0;
             width = 0;
             height = 0;
@@ -1480,7 +1479,7 @@ namespace PylonC.NET
             {
                 if (hResult2 == 0xC2000003)   // HRESULT of BUFFER_TOO_SMALL
                 {
-                    bufferTooSmall = false;
+                    loaded = false;
                 }
                 else
                 {
@@ -1493,7 +1492,7 @@ namespace PylonC.NET
             orientation = (EPylonImageOrientation)orientationInt;
             paddingX = (uint)paddingXIP;
 
-            return bufferTooSmall;
+            return loaded;
         }
 
         static public PYLON_AVI_WRITER_HANDLE AviWriterCreate()
@@ -1913,50 +1912,50 @@ namespace PylonC.NET
         /// zero pointer and a size of 0. The created buffers are returned so the caller controls
         /// their lifetime.
         /// </summary>
-        static private PylonAviCompressionOptionsInternal CreateAviCompressionOptions(PylonAviCompressionOptions_t resultIn, out PylonBuffer<byte> formatBuffer, out PylonBuffer<byte> parmsBuffer)
+        static private PylonAviCompressionOptionsInternal CreateAviCompressionOptions(PylonAviCompressionOptions_t optionsIn, out PylonBuffer<byte> formatBuffer, out PylonBuffer<byte> parmsBuffer)
         {
-            PylonAviCompressionOptionsInternal resultOut = new PylonAviCompressionOptionsInternal();
-            resultOut.hParentWindow = resultIn.hParentWindow;
-            resultOut.showDialog = (byte)(resultIn.showDialog ? 1 : 0);
-            resultOut.userDialogReturnOk = (byte)(resultIn.userDialogReturnOk ? 1 : 0);
-            resultOut.autoKeyFrameInsertionRate = resultIn.autoKeyFrameInsertionRate;
+            PylonAviCompressionOptionsInternal optionsOut = new PylonAviCompressionOptionsInternal();
+            optionsOut.hParentWindow = optionsIn.hParentWindow;
+            optionsOut.showDialog = (byte)(optionsIn.showDialog ? 1 : 0);
+            optionsOut.userDialogReturnOk = (byte)(optionsIn.userDialogReturnOk ? 1 : 0);
+            optionsOut.autoKeyFrameInsertionRate = optionsIn.autoKeyFrameInsertionRate;
 
-            resultOut.fccType = resultIn.fccType;
-            resultOut.fccHandler = resultIn.fccHandler;
-            resultOut.dwKeyFrameEvery = resultIn.dwKeyFrameEvery;
-            resultOut.dwQuality = resultIn.dwQuality;
-            resultOut.dwBytesPerSecond = resultIn.dwBytesPerSecond;
-            resultOut.dwFlags = resultIn.dwFlags;
+            optionsOut.fccType = optionsIn.fccType;
+            optionsOut.fccHandler = optionsIn.fccHandler;
+            optionsOut.dwKeyFrameEvery = optionsIn.dwKeyFrameEvery;
+            optionsOut.dwQuality = optionsIn.dwQuality;
+            optionsOut.dwBytesPerSecond = optionsIn.dwBytesPerSecond;
+            optionsOut.dwFlags = optionsIn.dwFlags;
 
-            if (resultIn.formatBuffer == null)
+            if (optionsIn.formatBuffer == null)
             {
                 formatBuffer = null;
-                resultOut.lpFormat = System.IntPtr.Zero;
-                resultOut.cbFormat = 0;
+                optionsOut.lpFormat = System.IntPtr.Zero;
+                optionsOut.cbFormat = 0;
             }
             else
             {
                 // this buffer is used as store for the format data
-                formatBuffer = new PylonBuffer<byte>(resultIn.formatBuffer);
-                resultOut.lpFormat = formatBuffer.Pointer;
-                resultOut.cbFormat = formatBuffer.SizeByte;
+                formatBuffer = new PylonBuffer<byte>(optionsIn.formatBuffer);
+                optionsOut.lpFormat = formatBuffer.Pointer;
+                optionsOut.cbFormat = formatBuffer.SizeByte;
             }
 
-            if (resultIn.parmsBuffer == null)
+            if (optionsIn.parmsBuffer == null)
             {
                 parmsBuffer = null;
-                resultOut.lpParms = System.IntPtr.Zero;
-                resultOut.cbParms = 0;
+                optionsOut.lpParms = System.IntPtr.Zero;
+                optionsOut.cbParms = 0;
             }
             else
             {
-                parmsBuffer = new PylonBuffer<byte>(resultIn.parmsBuffer);
-                resultOut.lpParms = parmsBuffer.Pointer;
-                resultOut.cbParms = parmsBuffer.SizeByte;
+                parmsBuffer = new PylonBuffer<byte>(optionsIn.parmsBuffer);
+                optionsOut.lpParms = parmsBuffer.Pointer;
+                optionsOut.cbParms = parmsBuffer.SizeByte;
             }
 
-            resultOut.dwInterleaveEvery = resultIn.dwInterleaveEvery;
-            return resultOut;
+            optionsOut.dwInterleaveEvery = optionsIn.dwInterleaveEvery;
+            return optionsOut;
         }
     }
 }

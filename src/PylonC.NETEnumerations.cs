@@ -264,12 +264,12 @@ namespace PylonC.NET
         /// This size is fixed by the layout exchanged with native code, not by the contents of any
         /// single event.
         /// </summary>
-        internal const int EventBufferBufferSize = 576;
+        internal const int EventBufferSize = 576;
         /// <summary>
         /// A fixed buffer keeps the bytes inline in the struct, which is why the struct has to be
         /// declared unsafe.
         /// </summary>
-        public fixed byte Buffer[EventBufferBufferSize];
+        public fixed byte Buffer[EventBufferSize];
         public UInt32 ErrorCode;
     }
 
