@@ -313,7 +313,6 @@ namespace PylonC.NET
 		/// <param name="timestamp">Timestamp of last poll or change for which new changes must be returned (18.2 fixed point format)</param>
 		static public void NodeMapPoll(NODEMAP_HANDLE hMap, Int64 timestamp)
 		{
-			// The timestamp is in 18.2 fixed point format, as the summary states.
 			GenApiNodeMapPoll(hMap.handle, timestamp);
 		}
 
@@ -1116,8 +1115,7 @@ namespace PylonC.NET
             // buffer is a ref parameter, the new allocation is handed back to the caller.
             if (buffer == null)
             {
-                // The second constructor argument is passed as true. The shown code does not state
-                // what it controls inside PylonBuffer.
+                // true: Length counts bytes, not elements.
                 buffer = new PylonBuffer<T>(Length, true);
             }
             else if ( buffer.SizeByte < Length)
