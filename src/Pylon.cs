@@ -1266,7 +1266,7 @@ namespace PylonC.NET
         {
             if (targetBuffer == null)
             {
-                uint targetBufferSize = 0;
+                uint targetBufferSize;
                 PylonPixelFormatConverterGetDestinationBufferSize(hConv.handle, out targetBufferSize);
                 targetBuffer = new PylonBuffer<TargetT>(targetBufferSize, true);
             }
@@ -1395,8 +1395,7 @@ namespace PylonC.NET
         {
             if (targetBuffer == null)
             {
-                uint targetBufferSize = 0;
-                targetBufferSize = ImageFormatConverterGetBufferSizeForConversion(hConv, sourcePixelType, sourceWidth, sourceHeight);
+                uint targetBufferSize = ImageFormatConverterGetBufferSizeForConversion(hConv, sourcePixelType, sourceWidth, sourceHeight);
                 targetBuffer = new PylonBuffer<T>(targetBufferSize, true);
             }
             
@@ -1422,11 +1421,8 @@ namespace PylonC.NET
             }
             else
             {
-                unsafe
-                {
-                    fixed (PylonImagePersistenceOptionsInternal_t* ptr = &options.m_options)
-                        PylonImagePersistenceSave(imageFileFormat, filename, buffer.Pointer, (System.IntPtr)buffer.SizeByte, pixelType, width, height, (System.IntPtr)paddingX, orientation, (System.IntPtr)ptr);
-                }
+                fixed (PylonImagePersistenceOptionsInternal_t* ptr = &options.m_options)
+                    PylonImagePersistenceSave(imageFileFormat, filename, buffer.Pointer, (System.IntPtr)buffer.SizeByte, pixelType, width, height, (System.IntPtr)paddingX, orientation, (System.IntPtr)ptr);
             }
         }
 
@@ -1462,7 +1458,7 @@ namespace PylonC.NET
                 UInt32 hResult = PylonImagePersistenceLoad(filename, System.IntPtr.Zero, out bufferSize, out pixelType, out width, out height, out paddingXIP, out orientationInt);
                 if (hResult == 0xC2000003)   // HRESULT of BUFFER_TOO_SMALL
                 {
-                    buffer = new PylonBuffer<T>(((uint)bufferSize), true);
+                    buffer = new PylonBuffer<T>((uint)bufferSize, true);
                 }
                 else
                 {
@@ -1692,7 +1688,7 @@ namespace PylonC.NET
                                                 out PylonGrabResult_t grabResult, 
                                                 UInt32 timeout)
         {
-            PylonGrabResultInternal grabResultInternal = new PylonGrabResultInternal();
+            PylonGrabResultInternal grabResultInternal;
             byte rdy;
             if (buffer == null)
             {

@@ -267,14 +267,14 @@ namespace PylonC.NET
             // Element count rounds the byte size up to whole elements, e.g. 10 bytes of Int32
             // gives 2 full elements plus 1 extra, so 3 elements (12 bytes), never fewer bytes than
             // asked.
-            UInt32 actualSize = (UInt32)(size / m_elementSize);
+            UInt32 actualSize = size / m_elementSize;
             int extraElem = ((size % m_elementSize) > 0) ? 1 : 0;
 
             UInt32 allocSize = actualSize + (UInt32)extraElem;
             // With sizeInByte false the rounding is ignored and size is taken as the element
             // count, so 10 Int32 elements give 40 bytes.
-            UInt32 allocSizeEl = (sizeInByte) ? allocSize : (UInt32)size;
-            m_array = new T[(UInt32)allocSizeEl];
+            UInt32 allocSizeEl = sizeInByte ? allocSize : size;
+            m_array = new T[allocSizeEl];
             // The array is pinned for the lifetime of this object so native code can write through
             // Pointer while the garbage collector runs; the pin is only released by Dispose.
             m_handle = GCHandle.Alloc(m_array, GCHandleType.Pinned);
