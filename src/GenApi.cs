@@ -586,7 +586,7 @@ namespace PylonC.NET
 
 		#region FLOAT
 		/// <summary>
-		/// Sets the value of an flaot node
+		/// Sets the value of a float node
 		/// </summary>
 		/// <param name="hNode">Node handle</param>
 		/// <param name="value">New value</param>

@@ -170,8 +170,8 @@ namespace PylonC.NET
     }
 
     /// <summary>
-    /// Manages memory allocation for locked MANAGED memory refgions and frees them via IDisposable.
-    /// Like Fixed() Statement in C#, but works also for non-loxal memory, e.g. class objects, and can
+    /// Manages memory allocation for locked MANAGED memory regions and frees them via IDisposable.
+    /// Like Fixed() Statement in C#, but works also for non-local memory, e.g. class objects, and can
     /// be reliably used in callbacks from unmanaged code. Works for all kinds of parameter types.
     /// </summary>
     public class PylonBuffer<T> : IDisposable
@@ -257,8 +257,8 @@ namespace PylonC.NET
         /// <summary>
         /// Constructor allocating a new buffer (array) with the given number of ELEMENTS.
         /// </summary>
-        /// <param name="size">For sizeInByte=true a buffer of the given Size in bytes is allocated. The size might be slightly larger than that for allowing the size in bytes to contain whole element tyze elements.
-        /// For sizInByte=false exactly the given Size elements are allocated, but the byte-size might be larger due to the element size > 1.</param>
+        /// <param name="size">For sizeInByte=true a buffer of the given Size in bytes is allocated. The size might be slightly larger than that for allowing the size in bytes to contain whole element type elements.
+        /// For sizeInByte=false exactly the given Size elements are allocated, but the byte-size might be larger due to the element size > 1.</param>
         /// <param name="sizeInByte">see above for description</param>
         public PylonBuffer(UInt32 size, bool sizeInByte)
         {
